@@ -42,7 +42,7 @@ public class SocketServiceTests
     {
         String log = "";
         for (int i = 0; i < 100 && !log.Contains(text); i++, Thread.Sleep(50))
-            try { log = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Gb).ReadToEnd(); }
+            try { using (StreamReader reader = new StreamReader(File.Open(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Gb)) log = reader.ReadToEnd(); }
             catch (IOException) { }
         Assert.Contains(text, log);
         return log;
