@@ -104,7 +104,7 @@ public class SocketServiceTests
             new[] { "端口号：" + port + "：1", "属性过多" },
             new[] { null, "启动时有错误" } })
         {
-            Start(c[0]);
+            Assert.ThrowsAny<Exception>(() => Start(c[0]));
             Assert.Contains("服务已停止", WaitLog(c[1]));
         }
     }

@@ -83,6 +83,7 @@ namespace SocketService
                         myStreamWriter.Write(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToShortTimeString() + "   SocketService.ini文件中无端口号属性，格式应为\"端口号：[输入的端口号]\"" + "\n");
                         myStreamWriter.Close();
                         this.OnStop();
+                        throw new InvalidDataException("SocketService.ini");
                     }
                 }
                 else 
@@ -91,14 +92,17 @@ namespace SocketService
                     myStreamWriter.Write(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToShortTimeString() + "   SocketService.ini文件中属性过多，格式应为\"端口号：[输入的端口号]\"" + "\n");
                     myStreamWriter.Close();
                     this.OnStop();
+                    throw new InvalidDataException("SocketService.ini");
                 }
             }
             catch (Exception e)
             {
+                if (e is InvalidDataException) throw;
                 StreamWriter myStreamWriter = new StreamWriter(@"C:\SocketService.log", true, Encoding.GetEncoding("GB2312"));
                 myStreamWriter.Write(DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToShortTimeString() + "   SocketService服务启动时有错误，错误信息：" + e.Message + "\n");
                 myStreamWriter.Close();
                 this.OnStop();
+                throw;
             }
         }
         protected override void OnStop()
