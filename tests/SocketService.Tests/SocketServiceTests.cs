@@ -99,13 +99,13 @@ public class SocketServiceTests
     [Fact]
     public void BadIniLogsErrorAndStops()
     {
-        foreach (String[] c in new[] {
+        foreach (String[] iniAndError in new[] {
             new[] { "端口：" + port, "无端口号属性" },
             new[] { "端口号：" + port + "：1", "属性过多" },
             new[] { null, "启动时有错误" } })
         {
-            Assert.ThrowsAny<Exception>(() => Start(c[0]));
-            Assert.Contains("服务已停止", WaitLog(c[1]));
+            Assert.ThrowsAny<Exception>(() => Start(iniAndError[0]));
+            Assert.Contains("服务已停止", WaitLog(iniAndError[1]));
         }
     }
 }
